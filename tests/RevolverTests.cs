@@ -117,7 +117,7 @@ public class RevolverTests
         Gun.CylinderArm.localEulerAngles = new Vector3(-10f, 0f, 0f);
         Spawn.Frames(1);
         Assert.False(Gun.isCylinderArmLocked);
-        Gun.CylinderArm.localEulerAngles = new Vector3(1f, 0f, 0f);
+        Gun.CylinderArm.localEulerAngles = new Vector3(0.5f, 0f, 0f);
         Spawn.Frames(1);
         Assert.True(Gun.isCylinderArmLocked);
     }
