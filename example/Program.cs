@@ -86,6 +86,34 @@ public static class Spawn
         hand.Input.Pos = revolver.CylinderArm.position + revolver.transform.rotation * barrel;
     }
 
+    /// <summary>
+    /// The player presses the release button for one frame.
+    /// </summary>
+    public static void PressRelease(Revolver revolver)
+    {
+        revolver.SetReleasePressed(true);
+        Frames(1);
+        revolver.SetReleasePressed(false);
+    }
+
+    /// <summary>
+    /// The gripping hand moves to the given break angle, and one frame runs.
+    /// </summary>
+    public static void MoveHand(TopBreakRevolverHelper helper, FVRViveHand hand, float degrees)
+    {
+        HandAt(helper.GetComponent<Revolver>(), hand, degrees);
+        helper.OnGripUpdate(hand);
+        Frames(1);
+    }
+
+    /// <summary>
+    /// One letter a chamber: S a spent case, L a live round, - empty.
+    /// </summary>
+    public static string Chambers(Revolver revolver)
+    {
+        return string.Concat(revolver.Chambers.Select(c => !c.IsFull ? "-" : c.IsSpent ? "S" : "L"));
+    }
+
     private static GameObject Child(GameObject parent, string name)
     {
         GameObject child = new GameObject(name);
@@ -118,16 +146,12 @@ public static class Program
 
         Spawn.HandAt(revolver, barrelHand, 0f);
         helper.OnGripBegin(barrelHand);
-        revolver.SetReleasePressed(true);
-        Spawn.Frames(1);
-        revolver.SetReleasePressed(false);
+        Spawn.PressRelease(revolver);
         Show("Release pressed", helper, barrelHand);
 
         for (int angle = 10; angle <= 40; angle += 10)
         {
-            Spawn.HandAt(revolver, barrelHand, angle);
-            helper.OnGripUpdate(barrelHand);
-            Spawn.Frames(1);
+            Spawn.MoveHand(helper, barrelHand, angle);
             Show($"Hand moved to {angle} degrees", helper, barrelHand);
         }
         Spawn.Frames(10);
@@ -142,9 +166,7 @@ public static class Program
         helper.OnGripBegin(barrelHand);
         foreach (int angle in new[] { 30, 20, 10, 5, 0 })
         {
-            Spawn.HandAt(revolver, barrelHand, angle);
-            helper.OnGripUpdate(barrelHand);
-            Spawn.Frames(1);
+            Spawn.MoveHand(helper, barrelHand, angle);
         }
         helper.OnGripEnd(barrelHand);
         Show("Closed by hand", helper, barrelHand);
@@ -161,10 +183,9 @@ public static class Program
     private static void Show(string step, TopBreakRevolverHelper helper, FVRViveHand barrelHand)
     {
         Revolver revolver = helper.GetComponent<Revolver>();
-        string chambers = string.Concat(revolver.Chambers.Select(c => !c.IsFull ? "-" : c.IsSpent ? "S" : "L"));
         string sounds = string.Join(",", helper.GetComponent<AudioSource>().Played.Select(c => c.name).Concat(revolver.PlayedAudio.Select(a => a.ToString())));
         Console.WriteLine($"{step + ":",-27} {(revolver.isCylinderArmLocked ? "locked  " : "unlocked")} arm {revolver.CylinderArm.localEulerAngles.x,4:0.#} deg, "
-            + $"star z {helper.ExtractorStar.localPosition.z:0.0000}, chambers {chambers}, torque {revolver.CylinderCloseVel:0.#}, "
+            + $"star z {helper.ExtractorStar.localPosition.z:0.0000}, chambers {Spawn.Chambers(revolver)}, torque {revolver.CylinderCloseVel:0.#}, "
             + $"buzzes {revolver.m_hand.Buzzes.Count}+{barrelHand.Buzzes.Count}, sounds [{sounds}]");
     }
 }

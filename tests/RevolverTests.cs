@@ -16,7 +16,7 @@ public class RevolverTests
 
     private string[] Played => m_helper.GetComponent<AudioSource>().Played.Select(c => c.name).ToArray();
 
-    private string Chambers => string.Concat(Gun.Chambers.Select(c => !c.IsFull ? "-" : c.IsSpent ? "S" : "L"));
+    private string Chambers => Spawn.Chambers(Gun);
 
     [Fact]
     public void AwakeHandsEjectionToTheScriptAndAddsA3DSource()
@@ -32,8 +32,7 @@ public class RevolverTests
     {
         Spawn.Frames(1);
         Assert.True(Gun.isCylinderArmLocked);
-        Gun.SetReleasePressed(true);
-        Spawn.Frames(1);
+        Spawn.PressRelease(Gun);
         Assert.False(Gun.isCylinderArmLocked);
         Assert.Equal(new[] { "LatchOpen" }, Played);
         Assert.Single(Gun.m_hand.Buzzes);
@@ -83,9 +82,7 @@ public class RevolverTests
         Move(-20f);
         Assert.True(Gun.isCylinderArmLocked);
 
-        Gun.SetReleasePressed(true);
-        Spawn.Frames(1);
-        Gun.SetReleasePressed(false);
+        Spawn.PressRelease(Gun);
         Move(3.7f);
         Move(2f);
         Assert.False(Gun.isCylinderArmLocked);
@@ -185,15 +182,11 @@ public class RevolverTests
         Spawn.Frames(1);
         Spawn.HandAt(Gun, m_barrelHand, 0f);
         m_helper.OnGripBegin(m_barrelHand);
-        Gun.SetReleasePressed(true);
-        Spawn.Frames(1);
-        Gun.SetReleasePressed(false);
+        Spawn.PressRelease(Gun);
     }
 
     private void Move(float degrees)
     {
-        Spawn.HandAt(Gun, m_barrelHand, degrees);
-        m_helper.OnGripUpdate(m_barrelHand);
-        Spawn.Frames(1);
+        Spawn.MoveHand(m_helper, m_barrelHand, degrees);
     }
 }
