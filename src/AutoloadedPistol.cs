@@ -133,7 +133,8 @@ public class AutoloadedPistol : MonoBehaviour
             ProcessBurstSequencer();
         }
 
-        m_wasCockedLastFrame = isCockedNow;
+        // Read after the sequencer, so that its own hammer drop is not taken for a trigger pull.
+        m_wasCockedLastFrame = GetIsHammerCocked();
     }
 
     private void CheckAndInitializeBurst()
@@ -164,8 +165,8 @@ public class AutoloadedPistol : MonoBehaviour
     {
         if (m_burstShotsRemaining <= 0) return;
 
-        // If chamber is empty, interrupt burst
-        if (Handgun.Chamber == null || !Handgun.Chamber.IsFull)
+        // If chamber is empty with the slide forward, interrupt burst
+        if (Handgun.Chamber == null || (!Handgun.Chamber.IsFull && Handgun.Slide != null && Handgun.Slide.CurPos == HandgunSlide.SlidePos.Forward))
         {
             m_burstShotsRemaining = 0;
             return;

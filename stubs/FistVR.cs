@@ -96,6 +96,7 @@ namespace FistVR
         public enum SlidePos
         {
             Forward,
+            Rear,
             LockedBack
         }
 
@@ -103,7 +104,7 @@ namespace FistVR
     }
 
     /// <summary>
-    /// A pistol whose action cycles at once when it fires.
+    /// A pistol whose action cycles over the three frames after it fires.
     /// </summary>
     public class Handgun : FVRFireArm
     {
@@ -135,6 +136,7 @@ namespace FistVR
         private bool m_isHammerCocked;
         private bool m_isSeerReady = true;
         private bool m_isSafetyEngaged;
+        private int m_cycleFrame;
 
         public bool IsHammerCocked => m_isHammerCocked;
 
@@ -170,16 +172,35 @@ namespace FistVR
 
             Chamber.Round.IsSpent = true;
             ShotsFired++;
-            // The action cycles: the case goes out and the next round comes in, or the slide stays back.
-            Chamber.EjectRound(Chamber.transform.position, Vector3.zero, Vector3.zero, true);
+            m_cycleFrame = 1;
+            if (Slide != null) Slide.CurPos = HandgunSlide.SlidePos.Rear;
+        }
+
+        /// <summary>
+        /// The action after a shot: the slide travels back for two frames, where it throws out the
+        /// case and cocks the hammer, then on the third runs forward with the next round, or stays
+        /// back on an empty magazine.
+        /// </summary>
+        private void Update()
+        {
+            if (m_cycleFrame == 0) return;
+            m_cycleFrame++;
+            if (m_cycleFrame == 3)
+            {
+                Chamber.EjectRound(Chamber.transform.position, Vector3.zero, Vector3.zero, true);
+                m_isHammerCocked = true;
+                return;
+            }
+            if (m_cycleFrame < 4) return;
+            m_cycleFrame = 0;
             GameObject next = Magazine == null ? null : Magazine.RemoveRound(false);
             if (next != null)
             {
                 Chamber.SetRound(next.GetComponent<FVRFireArmRound>(), false);
             }
-            else if (Slide != null)
+            if (Slide != null)
             {
-                Slide.CurPos = HandgunSlide.SlidePos.LockedBack;
+                Slide.CurPos = next != null ? HandgunSlide.SlidePos.Forward : HandgunSlide.SlidePos.LockedBack;
             }
         }
 

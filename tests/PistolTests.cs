@@ -82,7 +82,9 @@ public class PistolTests
     public void BurstFiresTheRestOneIntervalApart()
     {
         PullTriggerInBurst();
-        Spawn.Frames(7);
+        Spawn.Frames(2);
+        Assert.False(Gun.Chamber.IsFull); // the case is out before the next round is in
+        Spawn.Frames(5);
         Assert.Equal(1, Gun.ShotsFired);
         Spawn.Frames(1);
         Assert.Equal(2, Gun.ShotsFired);
