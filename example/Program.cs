@@ -144,10 +144,12 @@ public static class Program
         Console.WriteLine("Revolver (chambers: S spent case, L live round, - empty; buzzes: gun hand + barrel hand)");
         Show("Revolver after spawn", helper, barrelHand);
 
+        Spawn.PressRelease(revolver);
+        Spawn.Frames(1);
+        Show("Release pressed", helper, barrelHand);
+
         Spawn.HandAt(revolver, barrelHand, 0f);
         helper.OnGripBegin(barrelHand);
-        Spawn.PressRelease(revolver);
-        Show("Release pressed", helper, barrelHand);
 
         for (int angle = 10; angle <= 40; angle += 10)
         {

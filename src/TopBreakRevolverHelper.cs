@@ -188,9 +188,11 @@ public class TopBreakRevolverHelper : MonoBehaviour
         else
         {
             // Ungripped, the angle is read back from the arm transform. At 1° or less the barrel
-            // locks.
+            // locks, but only if it was open past 1° last frame, so a barrel just unlatched at 0° is
+            // not relocked at once.
+            float lastAngle = m_currentAngle;
             ReadNativeAngle();
-            if (m_currentAngle <= 1f)
+            if (m_currentAngle <= 1f && lastAngle > 1f)
             {
                 LockHinge();
                 return;

@@ -33,6 +33,7 @@ public class RevolverTests
         Spawn.Frames(1);
         Assert.True(Gun.isCylinderArmLocked);
         Spawn.PressRelease(Gun);
+        Spawn.Frames(1); // not gripped, the arm still reads 0
         Assert.False(Gun.isCylinderArmLocked);
         Assert.Equal(new[] { "LatchOpen" }, Played);
         Assert.Single(Gun.m_hand.Buzzes);
