@@ -191,7 +191,7 @@ namespace FistVR
                 m_isHammerCocked = true;
                 return;
             }
-            if (m_cycleFrame < 4) return;
+            if (m_cycleFrame != 4) return;
             m_cycleFrame = 0;
             GameObject next = Magazine == null ? null : Magazine.RemoveRound(false);
             if (next != null)
